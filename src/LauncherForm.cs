@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using PlumGalleriaLauncher.App;
 
 internal sealed class LauncherForm : Form
 {

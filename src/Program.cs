@@ -6,7 +6,7 @@ using System.Windows.Forms;
 internal static class PatcherProgram
 {
     [STAThread]
-    private static void Main()
+    private static void Main(string[] args)
     {
         // Forces TLS 1.2 for every HTTP request in the process, before any request is made.
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -28,7 +28,7 @@ internal static class PatcherProgram
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new LauncherForm(false));
+            Application.Run(new LauncherForm(Array.IndexOf(args, "--preview") >= 0));
         }
     }
 }

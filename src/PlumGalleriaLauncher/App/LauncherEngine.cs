@@ -31,7 +31,7 @@ namespace PlumGalleriaLauncher.App
         {
             reportStage("최신 버전을 확인하고 있어요", "공식 배포 정보와 전자서명을 확인합니다.", 3);
             var uri = new Uri(ProductInfo.ManifestUrl, UriKind.Absolute);
-            if (uri.Scheme != Uri.UriSchemeHttps || !string.Equals(uri.Host, "updates.example", StringComparison.OrdinalIgnoreCase))
+            if (uri.Scheme != Uri.UriSchemeHttps || !string.Equals(uri.Host, ProductInfo.DeliveryHost, StringComparison.OrdinalIgnoreCase))
                 throw new SecurityException("허용되지 않은 배포 정보 주소입니다.");
 
             // Redirects are refused, so a moved manifest surfaces as a non-200 status instead of
@@ -42,7 +42,7 @@ namespace PlumGalleriaLauncher.App
                 // The manifest is small, so a 20 second limit bounds the check, and the body is
                 // read fully before parsing.
                 client.Timeout = TimeSpan.FromSeconds(20);
-                client.DefaultRequestHeaders.UserAgent.ParseAdd("PlumGalleriaPatcher/" + ProductInfo.Version);
+                client.DefaultRequestHeaders.UserAgent.ParseAdd("PlumGalleriaPatcher/" + ProductInfo.LauncherVersion);
                 using (var response = await client.GetAsync(uri, HttpCompletionOption.ResponseContentRead, token).ConfigureAwait(false))
                 {
                     if (response.StatusCode != HttpStatusCode.OK)
@@ -89,12 +89,12 @@ namespace PlumGalleriaLauncher.App
             // manifest host, and both paths must end in .zip. Redirects are disabled in both
             // clients, so these hosts are the only ones contacted.
             if (!Uri.TryCreate(manifest.package_url, UriKind.Absolute, out downloadUri) || downloadUri.Scheme != Uri.UriSchemeHttps ||
-                !string.Equals(downloadUri.Host, "packages.example", StringComparison.OrdinalIgnoreCase) ||
+                !string.Equals(downloadUri.Host, ProductInfo.PackageHost, StringComparison.OrdinalIgnoreCase) ||
                 !downloadUri.AbsolutePath.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
                 throw new SecurityException("허용되지 않은 클라이언트 주소입니다.");
             Uri patchUri;
             if (!Uri.TryCreate(manifest.patch_url, UriKind.Absolute, out patchUri) || patchUri.Scheme != Uri.UriSchemeHttps ||
-                !string.Equals(patchUri.Host, "updates.example", StringComparison.OrdinalIgnoreCase) ||
+                !string.Equals(patchUri.Host, ProductInfo.DeliveryHost, StringComparison.OrdinalIgnoreCase) ||
                 !patchUri.AbsolutePath.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
                 throw new SecurityException("허용되지 않은 패치 주소입니다.");
 
@@ -104,7 +104,7 @@ namespace PlumGalleriaLauncher.App
             try { signature = Convert.FromBase64String(manifest.signature ?? string.Empty); }
             catch (FormatException exception) { throw new SecurityException("배포 정보의 전자서명이 올바르지 않습니다.", exception); }
 
-            string xmlKey = ReadEmbeddedText(ProductInfo.PublicKeyResourceName);
+            string xmlKey = ReadEmbeddedText(ProductInfo.PublicKeyResource);
             // The signature covers the text produced by CanonicalText, not the raw JSON, so the
             // server must sign that exact form encoded as UTF-8 with SHA-256.
             byte[] data = Encoding.UTF8.GetBytes(manifest.CanonicalText());
@@ -276,7 +276,7 @@ namespace PlumGalleriaLauncher.App
                 // There is no overall timeout, because large downloads can take longer than any
                 // fixed limit; cancellation comes from the token alone.
                 client.Timeout = Timeout.InfiniteTimeSpan;
-                client.DefaultRequestHeaders.UserAgent.ParseAdd("PlumGalleriaPatcher/" + ProductInfo.Version);
+                client.DefaultRequestHeaders.UserAgent.ParseAdd("PlumGalleriaPatcher/" + ProductInfo.LauncherVersion);
                 if (initial > 0) request.Headers.Range = new RangeHeaderValue(initial, null);
 
                 using (var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false))
