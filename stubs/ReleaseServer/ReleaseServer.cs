@@ -8,6 +8,7 @@
 //   mono ReleaseServer.exe [--release N] [--port P] [--state DIR]
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
@@ -76,8 +77,8 @@ internal static class ReleaseServer
 
     private static void OpenSsl(string folder, string arguments)
     {
-        var start = new System.Diagnostics.ProcessStartInfo("openssl", arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardError = true };
-        using (var process = System.Diagnostics.Process.Start(start))
+        var start = new ProcessStartInfo("openssl", arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardError = true };
+        using (var process = Process.Start(start))
         {
             string errors = process.StandardError.ReadToEnd();
             process.WaitForExit();
@@ -126,10 +127,11 @@ internal static class ReleaseServer
             rsa.FromXmlString(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "release-signing-key.xml")));
             manifest.signature = Convert.ToBase64String(rsa.SignData(Encoding.UTF8.GetBytes(manifest.CanonicalText()), "SHA256"));
         }
-        string manifestFile = Path.Combine(www, Path.GetFileName(new Uri(ProductInfo.ManifestUrl).AbsolutePath));
+        string manifestPath = new Uri(ProductInfo.ManifestUrl).AbsolutePath;
+        string manifestFile = Path.Combine(www, Path.GetFileName(manifestPath));
         File.WriteAllText(manifestFile, new JavaScriptSerializer().Serialize(manifest), new UTF8Encoding(false));
 
-        Routes[ProductInfo.DeliveryHost + new Uri(ProductInfo.ManifestUrl).AbsolutePath] = manifestFile;
+        Routes[ProductInfo.DeliveryHost + manifestPath] = manifestFile;
         Routes[ProductInfo.PackageHost + new Uri(manifest.package_url).AbsolutePath] = package;
         Routes[ProductInfo.DeliveryHost + new Uri(manifest.patch_url).AbsolutePath] = patch;
     }
