@@ -26,6 +26,7 @@ using System.Web.Script.Serialization;
 internal static class ReleaseServer
 {
     private const string PfxPassword = "stand-in";
+    private const string NotFound = "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n";
     private const string ShippingExePath = "Windows/SCLRestaurant002/Binaries/Win64/SCLRestaurant002-Win64-Shipping.exe";
     private static readonly string RootExePath = ProductInfo.GameExecutable(string.Empty).Replace(Path.DirectorySeparatorChar, '/');
     /// <summary>
@@ -184,7 +185,7 @@ internal static class ReleaseServer
                 string[] connect = ReadHead(network)[0].Split(' ');
                 if (connect[0] != "CONNECT" || !connect[1].EndsWith(":443", StringComparison.Ordinal))
                 {
-                    WriteText(network, "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                    WriteText(network, NotFound);
                     Console.WriteLine(string.Join(" ", connect) + " -> 404");
                     return;
                 }
@@ -200,7 +201,7 @@ internal static class ReleaseServer
                     string file;
                     string status = request[0] == "GET" && Routes.TryGetValue(host + request[1], out file)
                         ? SendFile(tls, file, range)
-                        : WriteText(tls, "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                        : WriteText(tls, NotFound);
                     Console.WriteLine("GET " + host + request[1] + (range == null ? string.Empty : " Range: " + range) + " -> " + status);
                 }
             }
