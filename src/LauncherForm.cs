@@ -286,7 +286,8 @@ internal sealed class LauncherForm : Form
             catch (Exception error)
             {
                 LauncherLog.Write("manifest unavailable: " + error.Message);
-                if (LauncherEngine.CanLaunchInstalledCopyOffline())
+                // A cancel during the check pauses like any other cancel instead of launching.
+                if (!cancellation.IsCancellationRequested && LauncherEngine.CanLaunchInstalledCopyOffline())
                 {
                     SetStage("설치된 전시관으로 시작합니다", "인터넷 연결이 없어 현재 버전을 실행합니다.", 100);
                     // This delay takes no token, so a cancel here does not stop the offline
@@ -336,6 +337,7 @@ internal sealed class LauncherForm : Form
             progressText.Text = "인터넷 연결과 저장 공간을 확인한 뒤 다시 시도해 주세요.";
             actionButton.Visible = true;
             cancelButton.Text = "닫기";
+            cancelButton.Enabled = true;
         }
         finally
         {

@@ -78,6 +78,19 @@ public sealed class ReleaseJobTests
     }
 
     [Fact]
+    public async Task AnInstalledCopyThatCannotBeMovedAsideIsKept()
+    {
+        await Engine().InstallReleaseAsync(await Manifest(1), CancellationToken.None);
+        // A file where the installed copy would be moved aside makes that move fail.
+        File.WriteAllText(Path.Combine(ProductInfo.DataRoot, "Client.previous"), string.Empty);
+        ReleaseManifest update = await Manifest(2);
+
+        await Assert.ThrowsAnyAsync<IOException>(() => Engine().InstallReleaseAsync(update, CancellationToken.None));
+        Assert.Equal("East wing: opening soon.\n", File.ReadAllText(Gallery("east-wing.txt")));
+        Assert.True(LauncherEngine.CanLaunchInstalledCopyOffline());
+    }
+
+    [Fact]
     public async Task AChangedInstalledCopyIsNoPatchBaseAndGetsThePackage()
     {
         await Engine().InstallReleaseAsync(await Manifest(1), CancellationToken.None);

@@ -375,6 +375,7 @@ namespace PlumGalleriaLauncher.App
                 // into place, then write the marker. The marker is written last so it names a
                 // release only once that release's files are in place.
                 bool hadPrevious = false;
+                bool movedIn = false;
                 try
                 {
                     if (Directory.Exists(ProductInfo.ClientRoot))
@@ -383,12 +384,14 @@ namespace PlumGalleriaLauncher.App
                         hadPrevious = true;
                     }
                     Directory.Move(staging, ProductInfo.ClientRoot);
+                    movedIn = true;
                     File.WriteAllText(ProductInfo.ReleaseMarker, manifest.release_id, new UTF8Encoding(false));
                     SafeDeleteDirectory(previous);
                 }
                 catch
                 {
-                    SafeDeleteDirectory(ProductInfo.ClientRoot);
+                    // A live client that could not be moved aside is kept.
+                    if (movedIn) SafeDeleteDirectory(ProductInfo.ClientRoot);
                     if (hadPrevious && Directory.Exists(previous)) Directory.Move(previous, ProductInfo.ClientRoot);
                     throw;
                 }
