@@ -37,7 +37,7 @@ internal sealed class LauncherForm : Form
 
     internal LauncherForm(bool preview)
     {
-        Text = "Plum Galleria";
+        Text = ProductInfo.DisplayName;
         ClientSize = new Size(980, 560);
         MinimumSize = new Size(860, 520);
         StartPosition = FormStartPosition.CenterScreen;
@@ -119,7 +119,7 @@ internal sealed class LauncherForm : Form
 
         versionText = new Label
         {
-            Text = "런처 2.0.1",
+            Text = "런처 " + ProductInfo.LauncherVersion,
             AutoSize = true,
             ForeColor = Color.FromArgb(139, 127, 134),
             Font = NewFont(8.5F, FontStyle.Regular),
@@ -130,7 +130,7 @@ internal sealed class LauncherForm : Form
 
         var headline = new Label
         {
-            Text = "Plum Galleria",
+            Text = ProductInfo.DisplayName,
             AutoSize = true,
             ForeColor = Color.FromArgb(43, 29, 39),
             Font = NewFont(26F, FontStyle.Bold),
@@ -424,7 +424,7 @@ internal sealed class LauncherForm : Form
 
         var result = MessageBox.Show(
             "진행 중인 작업을 일시중지할까요?\r\n다음 실행에서 다운로드를 이어받을 수 있습니다.",
-            "Plum Galleria",
+            ProductInfo.DisplayName,
             MessageBoxButtons.YesNo,
             MessageBoxIcon.Question);
         if (result != DialogResult.Yes)
@@ -445,7 +445,7 @@ internal sealed class LauncherForm : Form
         try
         {
             using (var stream = Assembly.GetExecutingAssembly()
-                .GetManifestResourceStream("PlumGalleria.Assets.Hero.png"))
+                .GetManifestResourceStream(ProductInfo.HeroResource))
             {
                 if (stream == null)
                     return null;

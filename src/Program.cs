@@ -20,7 +20,7 @@ internal static class PatcherProgram
             {
                 MessageBox.Show(
                     "Plum Galleria가 이미 실행 중입니다.",
-                    "Plum Galleria",
+                    ProductInfo.DisplayName,
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Information);
                 return;
