@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Reflection;
-using System.Security;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -502,13 +501,13 @@ namespace PlumGalleriaLauncher.App
             Process.Start(new ProcessStartInfo { FileName = exe, WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = true });
         }
 
-        private static void EnsureFreeSpace(long packageBytes)
+        private static void EnsureFreeSpace(long downloadBytes)
         {
             string root = Path.GetPathRoot(ProductInfo.DataRoot);
             var drive = new DriveInfo(root);
             // The requirement is three times the download size, with a floor of 3 GiB; for
             // example, 1.5 GiB to download needs 4.5 GiB free, while 400 MB still needs 3 GiB.
-            long required = Math.Max(3L * 1024 * 1024 * 1024, packageBytes * 3);
+            long required = Math.Max(3L * 1024 * 1024 * 1024, downloadBytes * 3);
             if (drive.AvailableFreeSpace < required)
                 throw new IOException("설치를 위해 " + FormatBytes(required) + " 이상의 여유 공간이 필요합니다. 현재 여유 공간은 " + FormatBytes(drive.AvailableFreeSpace) + "입니다.");
         }
